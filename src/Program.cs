@@ -223,7 +223,8 @@ sealed class Pencere : Form
         bool serit = yeni != "normal";
         // At 144 DPI, dpi is 1.5: "serit" gives a 960×84 client area, "serit-genis" 960×162, and
         // normal 720×870.
-        float dpi = this.DeviceDpi / 96f;
+        float dpi;
+        using (Graphics g = this.CreateGraphics()) dpi = g.DpiX / 96f;
         // Strip layouts sit 6 px (scaled) below the top of the captured screen's working area, or
         // of the primary one when no capture area is known. The normal layout is centred.
         Rectangle alan = serit && girdi.Ekran.Width > 0
