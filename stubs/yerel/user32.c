@@ -8,6 +8,7 @@
 #include <string.h>
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <X11/XKBlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 
@@ -170,17 +171,25 @@ static KeyCode bos_tus(Display *d)
     return bos;
 }
 
+/* A character the keymap holds is typed with its own key, with Shift for the second level;
+ * any other is put on the borrowed keycode first. */
 static void harf(Display *d, unsigned c, int bas)
 {
     KeySym ks = c < 0x100 ? (KeySym)c : (KeySym)(0x01000000 | c);
-    KeyCode k = bos_tus(d);
-    if (!k) return;
-    if (bas) {
-        KeySym iki[2] = { ks, ks };
-        XChangeKeyboardMapping(d, k, 2, iki, 1);
-        XSync(d, False);
+    KeyCode k = XKeysymToKeycode(d, ks), shift = XKeysymToKeycode(d, XK_Shift_L);
+    int ust_duzey = k && XkbKeycodeToKeysym(d, k, 0, 0) != ks && XkbKeycodeToKeysym(d, k, 0, 1) == ks;
+    if (!k || (XkbKeycodeToKeysym(d, k, 0, 0) != ks && !ust_duzey)) {
+        if (!(k = bos_tus(d))) return;
+        ust_duzey = 0;
+        if (bas) {
+            KeySym iki[2] = { ks, ks };
+            XChangeKeyboardMapping(d, k, 2, iki, 1);
+            XSync(d, False);
+        }
     }
+    if (ust_duzey && bas) XTestFakeKeyEvent(d, shift, True, CurrentTime);
     XTestFakeKeyEvent(d, k, bas, CurrentTime);
+    if (ust_duzey && !bas) XTestFakeKeyEvent(d, shift, False, CurrentTime);
 }
 
 static void fare(Display *d, const MOUSEINPUT *m)

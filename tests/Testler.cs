@@ -1,0 +1,67 @@
+/*
+ * Jobs of the program as a user runs it, and the rules they rest on. They run under Xvfb with the
+ * stand-ins of stubs/ (README).
+ */
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+public class Testler
+{
+    static void Bekle(Func<bool> kosul, int ms = 5000)
+    {
+        for (int t = Environment.TickCount; !kosul() && Environment.TickCount - t < ms; ) { Application.DoEvents(); Thread.Sleep(10); }
+    }
+
+    static Point Imlec()
+    {
+        var b = new Yerel.CURSORINFO { cbSize = Marshal.SizeOf(typeof(Yerel.CURSORINFO)) };
+        Assert.True(Yerel.GetCursorInfo(ref b));
+        return new Point(b.x, b.y);
+    }
+
+    [Fact]
+    public void GirdiFareVeKlavyeyiUygular()
+    {
+        var f = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 100, 300, 200) };
+        var kutu = new TextBox { Multiline = true, Dock = DockStyle.Fill };
+        string basilan = "";
+        kutu.MouseDown += delegate(object s, MouseEventArgs e) { basilan += e.Button; };
+        f.Controls.Add(kutu);
+        f.Show();
+        Bekle(() => false, 300);
+        var g = new Girdi { Ekran = Screen.PrimaryScreen.Bounds };
+        Point once = Imlec();
+        g.Konum(0, 0);
+        Assert.Equal(once, Imlec());
+        Assert.NotEqual(Point.Empty, once);
+        g.Acik = true;
+        g.Konum(65535, 0);
+        Assert.Equal(new Point(g.Ekran.Right - 1, g.Ekran.Top), Imlec());
+        Point orta = kutu.PointToScreen(new Point(150, 100));
+        int x = (orta.X - g.Ekran.X) * 65535 / (g.Ekran.Width - 1) + 1, y = (orta.Y - g.Ekran.Y) * 65535 / (g.Ekran.Height - 1) + 1;
+        g.Dugme(2, true, x, y);
+        g.Dugme(2, false, x, y);
+        g.Dugme(0, true, x, y);
+        g.Dugme(0, false, x, y);
+        Bekle(() => basilan == "RightLeft");
+        Assert.Equal(orta, Imlec());
+        g.Yazi('Z');
+        g.Modlar(1);
+        g.Tus(0x41, true, 0);
+        g.Tus(0x41, false, 0);
+        g.Modlar(0);
+        g.Tus(0x42, true, 0);
+        g.Tus(0x42, false, 0);
+        Bekle(() => kutu.Text == "ZAb");
+        Assert.Equal("RightLeft", basilan);
+        Assert.Equal("ZAb", kutu.Text);
+        f.Close();
+    }
+}
