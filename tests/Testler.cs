@@ -64,4 +64,19 @@ public class Testler
         Assert.Equal("ZAb", kutu.Text);
         f.Close();
     }
+
+    [Fact]
+    public void PencereSeritDuzenineGecer()
+    {
+        var p = new Pencere();
+        MethodInfo uygula = typeof(Pencere).GetMethod("Uygula", BindingFlags.NonPublic | BindingFlags.Instance);
+        float dpi;
+        using (Graphics g = p.CreateGraphics()) dpi = g.DpiX / 96f;
+        uygula.Invoke(p, new object[] { "pencere|serit" });
+        Assert.Equal(new Size((int)(640 * dpi), (int)(56 * dpi)), p.ClientSize);
+        Assert.Equal(FormBorderStyle.None, p.FormBorderStyle);
+        uygula.Invoke(p, new object[] { "pencere|bilinmeyen" });
+        Assert.Equal(new Size((int)(480 * dpi), (int)(580 * dpi)), p.ClientSize);
+        p.Dispose();
+    }
 }
