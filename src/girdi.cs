@@ -51,7 +51,6 @@ internal sealed class Girdi
     public void Teker(int dx, int dy)
     {
         if (!Acik) return;
-        SonHareket = Environment.TickCount;
         if (dy != 0) Fare(0x0800, dy);
         if (dx != 0) Fare(0x01000, dx);
     }
@@ -94,20 +93,24 @@ internal sealed class Girdi
 
     void Fare(uint bayrak, int veri)
     {
-        SonHareket = Environment.TickCount;
         Yerel.INPUT g = new Yerel.INPUT { type = 0 };
         g.mi.dwFlags = bayrak;
         g.mi.mouseData = veri;
-        Yerel.SendInput(1, new[] { g }, Marshal.SizeOf(typeof(Yerel.INPUT)));
+        Gonder(g);
     }
 
     void Klavye(ushort kod, char harf, uint bayrak)
     {
-        SonHareket = Environment.TickCount;
         Yerel.INPUT g = new Yerel.INPUT { type = 1 };
         g.ki.wVk = kod;
         g.ki.wScan = harf;
         g.ki.dwFlags = bayrak;
+        Gonder(g);
+    }
+
+    void Gonder(Yerel.INPUT g)
+    {
+        SonHareket = Environment.TickCount;
         Yerel.SendInput(1, new[] { g }, Marshal.SizeOf(typeof(Yerel.INPUT)));
     }
 }

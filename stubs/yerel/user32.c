@@ -177,30 +177,24 @@ static void harf(Display *d, unsigned c, int bas)
 {
     KeySym ks = c < 0x100 ? (KeySym)c : (KeySym)(0x01000000 | c);
     KeyCode k = XKeysymToKeycode(d, ks), shift = XKeysymToKeycode(d, XK_Shift_L);
-    int ust_duzey = k && XkbKeycodeToKeysym(d, k, 0, 0) != ks && XkbKeycodeToKeysym(d, k, 0, 1) == ks;
-    if (!k || (XkbKeycodeToKeysym(d, k, 0, 0) != ks && !ust_duzey)) {
+    int duzey = !k ? -1 : XkbKeycodeToKeysym(d, k, 0, 0) == ks ? 0 : XkbKeycodeToKeysym(d, k, 0, 1) == ks ? 1 : -1;
+    if (duzey < 0) {
         if (!(k = bos_tus(d))) return;
-        ust_duzey = 0;
+        duzey = 0;
         if (bas) {
             KeySym iki[2] = { ks, ks };
             XChangeKeyboardMapping(d, k, 2, iki, 1);
             XSync(d, False);
         }
     }
-    if (ust_duzey && bas) XTestFakeKeyEvent(d, shift, True, CurrentTime);
+    if (duzey && bas) XTestFakeKeyEvent(d, shift, True, CurrentTime);
     XTestFakeKeyEvent(d, k, bas, CurrentTime);
-    if (ust_duzey && !bas) XTestFakeKeyEvent(d, shift, False, CurrentTime);
+    if (duzey && !bas) XTestFakeKeyEvent(d, shift, False, CurrentTime);
 }
 
 static void fare(Display *d, const MOUSEINPUT *m)
 {
     int i, adim;
-    if (m->dwFlags & 0x0001) {      /* MOVE: ABSOLUTE is 0..65535 across the screen */
-        if (m->dwFlags & 0x8000)
-            XTestFakeMotionEvent(d, -1, (int)((long)m->dx * (DisplayWidth(d, 0) - 1) / 65535),
-                                 (int)((long)m->dy * (DisplayHeight(d, 0) - 1) / 65535), CurrentTime);
-        else XTestFakeRelativeMotionEvent(d, m->dx, m->dy, CurrentTime);
-    }
     if (m->dwFlags & 0x0002) XTestFakeButtonEvent(d, 1, True, CurrentTime);
     if (m->dwFlags & 0x0004) XTestFakeButtonEvent(d, 1, False, CurrentTime);
     if (m->dwFlags & 0x0008) XTestFakeButtonEvent(d, 3, True, CurrentTime);
