@@ -79,4 +79,55 @@ public class Testler
         Assert.Equal(new Size((int)(480 * dpi), (int)(580 * dpi)), p.ClientSize);
         p.Dispose();
     }
+
+    [Fact]
+    public void YakalaEkraniRgbaOlarakYuvalaraYazar()
+    {
+        var f = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(200, 150, 300, 200), BackColor = Color.FromArgb(10, 20, 30), TopMost = true };
+        f.Show();
+        Bekle(() => false, 300);
+        Rectangle ekran = Screen.PrimaryScreen.Bounds;
+        var istenen = new System.Collections.Generic.List<Yakala.Kip>();
+        var kareler = new System.Collections.Concurrent.ConcurrentQueue<int>();
+        IntPtr[] adres = null;
+        bool hataVar = false;
+        Yakala y = null;
+        y = new Yakala(delegate(Yakala.Kip k)
+        {
+            lock (istenen) istenen.Add(k);
+            if (istenen.Count > 2) return null;
+            adres = new IntPtr[3];
+            for (int i = 0; i < 3; i++) adres[i] = Marshal.AllocHGlobal(k.G * k.Y * 4);
+            return adres;
+        }, kareler.Enqueue, delegate { hataVar = true; });
+        y.Baslat(Screen.PrimaryScreen.DeviceName);
+        Bekle(() => kareler.Count == 3);
+        Thread.Sleep(500);
+        Assert.Equal(3, kareler.Count);
+        Assert.Equal(ekran.Size, new Size(istenen[0].G, istenen[0].Y));
+        Point orta = f.PointToScreen(new Point(150, 100));
+        int yuva;
+        kareler.TryDequeue(out yuva);
+        byte[] piksel = new byte[4];
+        Marshal.Copy(adres[yuva] + ((orta.Y - ekran.Y) * ekran.Width + orta.X - ekran.X) * 4, piksel, 0, 4);
+        Assert.Equal(new byte[] { 10, 20, 30, 255 }, piksel);
+        y.Bosalt(yuva);
+        Bekle(() => kareler.Count == 3);
+        Assert.Equal(3, kareler.Count);
+        y.Ayar(5, true);
+        y.Bosalt(0);
+        Bekle(() => istenen.Count == 2);
+        Assert.Equal(new Size(ekran.Width / 2, ekran.Height / 2), new Size(istenen[1].G, istenen[1].Y));
+        Assert.Equal(ekran, istenen[1].Alan);
+        y.Ayar(5, false);
+        y.Bosalt(0);
+        Bekle(() => hataVar);
+        Assert.Equal(3, istenen.Count);
+        hataVar = false;
+        y.Baslat("yok");
+        Bekle(() => hataVar);
+        Assert.True(hataVar);
+        y.Durdur();
+        f.Close();
+    }
 }
