@@ -35,18 +35,18 @@
   function alan() {
     var r = kare.getBoundingClientRect(), o = Math.min(r.width / (kare.width || 1), r.height / (kare.height || 1));
     var g = kare.width * o, y = kare.height * o;
-    return { x: r.left + (r.width - g) / 2, y: r.top + (r.height - y) / 2, g: g, y: y };
+    return { sol: r.left + (r.width - g) / 2, ust: r.top + (r.height - y) / 2, g: g, y: y };
   }
   // Ekran üzerinde 0..65535
   function konum(e) {
     var a = alan(), s = function (v) { return Math.max(0, Math.min(65535, Math.round(v * 65535))); };
-    return s((e.clientX - a.x) / Math.max(1, a.g - 1)) + '|' + s((e.clientY - a.y) / Math.max(1, a.y - 1));
+    return s((e.clientX - a.sol) / Math.max(1, a.g - 1)) + '|' + s((e.clientY - a.ust) / Math.max(1, a.y - 1));
   }
   function imlecGoster(x, y) {
     var a = alan(), i = $('imlec');
     i.classList.remove('gizli');
-    i.style.left = a.x + x * (a.g - 1) / 65535 - 3 + 'px';
-    i.style.top = a.y + y * (a.y - 1) / 65535 - 3 + 'px';
+    i.style.left = a.sol + x * (a.g - 1) / 65535 - 3 + 'px';
+    i.style.top = a.ust + y * (a.y - 1) / 65535 - 3 + 'px';
   }
 
   kare.addEventListener('mousemove', function (e) { gonder('f|' + konum(e)); });
