@@ -130,4 +130,33 @@ public class Testler
         y.Durdur();
         f.Close();
     }
+
+    [Fact]
+    public void ProgramSayfayiSunarVeYakalamayiBaglar()
+    {
+        var bilgi = new ProcessStartInfo("mono", "\"" + typeof(Pencere).Assembly.Location + "\"")
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+        };
+        var cikti = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        using (Process p = Process.Start(bilgi))
+        {
+            p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) cikti.Enqueue(e.Data); };
+            p.BeginOutputReadLine();
+            Func<string, bool> goruldu = delegate(string satir) { return Array.Exists(cikti.ToArray(), delegate(string x) { return x.StartsWith(satir); }); };
+            try
+            {
+                Bekle(() => goruldu("paylas.html baslik"), 30000);
+                Assert.True(goruldu("paylas.html 200 OK"), string.Join("\n", cikti));
+                Assert.True(goruldu("paylas.html baslik DALVERIA Uzaktan Destek"));
+                Assert.True(goruldu("blank betik window.DALVERIA={sunucu:"));
+                p.StandardInput.WriteLine("paylas.html yakala");
+                p.StandardInput.Flush();
+                Bekle(() => goruldu("paylas.html <- kare|2"), 10000);
+                Assert.True(goruldu("paylas.html <- bellek {\"yuva\":2,"), string.Join("\n", cikti));
+                Assert.True(goruldu("paylas.html <- kare|2"));
+            }
+            finally { p.Kill(); }
+        }
+    }
 }
