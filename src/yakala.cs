@@ -86,6 +86,8 @@ internal sealed class Yakala
     {
         Kip kip = null;
         IntPtr[] adresler = null;
+        // Reused while the size stays; kare is tam itself unless frames are scaled.
+        Bitmap tam = null, kare = null;
         try
         {
             while (true)
@@ -109,6 +111,9 @@ internal sealed class Yakala
                     if (adresler == null) { if (Gecerli(benim)) hata(); return; }
                     kip = yeni;
                     lock (kilit) Array.Clear(dolu, 0, dolu.Length);
+                    Birak(tam, kare);
+                    tam = new Bitmap(kip.Alan.Width, kip.Alan.Height, PixelFormat.Format32bppArgb);
+                    kare = kip.G == kip.Alan.Width && kip.Y == kip.Alan.Height ? tam : new Bitmap(kip.G, kip.Y, PixelFormat.Format32bppArgb);
                 }
                 lock (kilit)
                 {
@@ -116,7 +121,7 @@ internal sealed class Yakala
                     while ((yuva = Array.IndexOf(dolu, false)) < 0 && benim == kusak) Monitor.Wait(kilit);
                     if (benim != kusak) return;
                 }
-                Kopyala(kip, adresler[yuva]);
+                Kopyala(kip, tam, kare, adresler[yuva]);
                 int aralik;
                 lock (kilit)
                 {
@@ -133,6 +138,13 @@ internal sealed class Yakala
         {
             if (Gecerli(benim)) hata();
         }
+        finally { Birak(tam, kare); }
+    }
+
+    static void Birak(Bitmap tam, Bitmap kare)
+    {
+        if (kare != tam) kare.Dispose();
+        if (tam != null) tam.Dispose();
     }
 
     bool Gecerli(int benim)
@@ -141,41 +153,30 @@ internal sealed class Yakala
     }
 
     // Ekran BGRA olarak okunur, yuvaya RGBA olarak yazılır.
-    static unsafe void Kopyala(Kip k, IntPtr hedef)
+    static unsafe void Kopyala(Kip k, Bitmap tam, Bitmap kare, IntPtr hedef)
     {
-        using (Bitmap tam = new Bitmap(k.Alan.Width, k.Alan.Height, PixelFormat.Format32bppArgb))
+        using (Graphics g = Graphics.FromImage(tam))
+            g.CopyFromScreen(k.Alan.Location, Point.Empty, k.Alan.Size);
+        if (kare != tam)
+            using (Graphics g = Graphics.FromImage(kare))
+                g.DrawImage(tam, new Rectangle(0, 0, k.G, k.Y));
+        BitmapData v = kare.LockBits(new Rectangle(0, 0, k.G, k.Y), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        try
         {
-            using (Graphics g = Graphics.FromImage(tam))
-                g.CopyFromScreen(k.Alan.Location, Point.Empty, k.Alan.Size);
-            Bitmap kare = tam;
-            if (k.G != k.Alan.Width || k.Y != k.Alan.Height)
+            byte* hd = (byte*)hedef;
+            for (int y = 0; y < k.Y; y++)
             {
-                kare = new Bitmap(k.G, k.Y, PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(kare))
-                    g.DrawImage(tam, new Rectangle(0, 0, k.G, k.Y));
-            }
-            try
-            {
-                BitmapData v = kare.LockBits(new Rectangle(0, 0, k.G, k.Y), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                try
+                byte* ks = (byte*)v.Scan0 + (long)y * v.Stride;
+                byte* hs = hd + (long)y * k.G * 4;
+                for (int x = 0; x < k.G * 4; x += 4)
                 {
-                    byte* hd = (byte*)hedef;
-                    for (int y = 0; y < k.Y; y++)
-                    {
-                        byte* ks = (byte*)v.Scan0 + (long)y * v.Stride;
-                        byte* hs = hd + (long)y * k.G * 4;
-                        for (int x = 0; x < k.G * 4; x += 4)
-                        {
-                            hs[x] = ks[x + 2];
-                            hs[x + 1] = ks[x + 1];
-                            hs[x + 2] = ks[x];
-                            hs[x + 3] = 255;
-                        }
-                    }
+                    hs[x] = ks[x + 2];
+                    hs[x + 1] = ks[x + 1];
+                    hs[x + 2] = ks[x];
+                    hs[x + 3] = 255;
                 }
-                finally { kare.UnlockBits(v); }
             }
-            finally { if (kare != tam) kare.Dispose(); }
         }
+        finally { kare.UnlockBits(v); }
     }
 }
