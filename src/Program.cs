@@ -188,7 +188,7 @@ sealed class Pencere : Form
         CoreWebView2 çekirdek = gorunum.CoreWebView2;
         çekirdek.WebMessageReceived += MesajAl;
         await Arayuz.Ayarla(çekirdek, ortam, yonetici, false);
-        çekirdek.Navigate("https://dalveria.uygulama/paylas.html");
+        çekirdek.Navigate(Arayuz.Kok + "paylas.html");
     }
 
     // Mevcut kopyanın özeti gömülü kopyayla uyuşmazsa dosya yeniden yazılır;
@@ -342,7 +342,7 @@ sealed class Pencere : Form
     void MesajAl(object s, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Messages from any other origin are dropped.
-        if (!e.Source.StartsWith("https://dalveria.uygulama/")) return;
+        if (!e.Source.StartsWith(Arayuz.Kok)) return;
         string ham = e.TryGetWebMessageAsString();
         if (string.IsNullOrEmpty(ham)) return;
         // Malformed messages throw on parsing or on missing fields; they are swallowed so one bad
@@ -437,7 +437,7 @@ sealed class Pencere : Form
             !System.Text.RegularExpressions.Regex.IsMatch(kimlik, @"\A[0-9a-f-]{36}\z") ||
             !System.Text.RegularExpressions.Regex.IsMatch(ad, @"\A[A-Za-z0-9%_.!~*'()-]{0,600}\z")) return;
         // The tick count in the query makes each address distinct.
-        string adres = "https://dalveria.uygulama/destek.html?" + Environment.TickCount + "#" + kimlik + "/" + ad;
+        string adres = Arayuz.Kok + "destek.html?" + Environment.TickCount + "#" + kimlik + "/" + ad;
         if (izleme != null)
         {
             // An existing viewer is reused: a finished one navigates again, and a live one is

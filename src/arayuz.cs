@@ -41,7 +41,7 @@ internal static class Arayuz
 
         // Without this filter WebResourceRequested never fires for these addresses, and Dosya
         // would never be called.
-        w.AddWebResourceRequestedFilter("https://dalveria.uygulama/*", CoreWebView2WebResourceContext.All);
+        w.AddWebResourceRequestedFilter(Kok + "*", CoreWebView2WebResourceContext.All);
         w.WebResourceRequested += delegate(object s, CoreWebView2WebResourceRequestedEventArgs e)
         {
             e.Response = Dosya(ortam, e.Request.Uri);
