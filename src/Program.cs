@@ -242,7 +242,7 @@ sealed class Pencere : Form
             this.WindowState = FormWindowState.Normal;
     }
 
-    new void Kapat(object s, FormClosingEventArgs e)
+    void Kapat(object s, FormClosingEventArgs e)
     {
         // Runs on every closing attempt, including cancelled ones.
         girdi.Birak();
@@ -310,7 +310,7 @@ sealed class Pencere : Form
             // ulong math avoids int overflow.
             CoreWebView2SharedBuffer b = ortam.CreateSharedBuffer((ulong)k.G * 4 * (ulong)k.Y);
             bellek.Add(b);
-            adresler[i] = (IntPtr)b.Buffer;
+            adresler[i] = b.Buffer;
             gorunum.CoreWebView2.PostSharedBufferToScript(b,
                 CoreWebView2SharedBufferAccess.ReadOnly,
                 "{\"yuva\":" + i + ",\"g\":" + k.G + ",\"y\":" + k.Y + "}");
