@@ -30,14 +30,14 @@ internal static class Arayuz
     // Betik, sayfanın kendi betiklerinden önce yüklenir
     public static async Task Ayarla(CoreWebView2 w, CoreWebView2Environment ortam, bool yonetici, bool panoOkur)
     {
-        var co = w.Settings;
-        co.AreDefaultContextMenusEnabled = false;
-        co.IsStatusBarEnabled = false;
-        co.IsZoomControlEnabled = false;
-        co.AreBrowserAcceleratorKeysEnabled = false;
-        co.AreHostObjectsAllowed = false;
-        co.IsNonClientRegionSupportEnabled = true;
-        co.AreDevToolsEnabled = false;
+        var ayarlar = w.Settings;
+        ayarlar.AreDefaultContextMenusEnabled = false;
+        ayarlar.IsStatusBarEnabled = false;
+        ayarlar.IsZoomControlEnabled = false;
+        ayarlar.AreBrowserAcceleratorKeysEnabled = false;
+        ayarlar.AreHostObjectsAllowed = false;
+        ayarlar.IsNonClientRegionSupportEnabled = true;
+        ayarlar.AreDevToolsEnabled = false;
 
         // Without this filter WebResourceRequested never fires for these addresses, and Dosya
         // would never be called.
@@ -92,8 +92,8 @@ internal static class Arayuz
                       ad.EndsWith(".css") ? "text/css; charset=utf-8" :
                       ad.EndsWith(".woff2") ? "font/woff2" :
                       ad.EndsWith(".webp") ? "image/webp" : "image/png";
-        string basinc = "default-src 'self'; connect-src " + Ayar.Sunucu.Replace("http", "ws") +
+        string politika = "default-src 'self'; connect-src " + Ayar.Sunucu.Replace("http", "ws") +
             "; img-src 'self' data: blob:; base-uri 'none'; form-action 'none'";
-        return ortam.CreateWebResourceResponse(new MemoryStream(ic), 200, "OK", "Content-Type: " + cins + "\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: " + basinc);
+        return ortam.CreateWebResourceResponse(new MemoryStream(ic), 200, "OK", "Content-Type: " + cins + "\r\nX-Content-Type-Options: nosniff\r\nContent-Security-Policy: " + politika);
     }
 }
